@@ -207,7 +207,7 @@ public sealed class StickyNotesApiClient
         return SendAsync<AiSettingsDto>(HttpMethod.Get, "settings/ai", null);
     }
 
-    public Task<ApiResult<AiSettingsDto>> UpdateAiSettingsAsync(string baseUrl, string model, string? apiKey)
+    public Task<ApiResult<AiSettingsDto>> UpdateAiSettingsAsync(string? baseUrl, string? model, string? apiKey)
     {
         return SendAsync<AiSettingsDto>(
             HttpMethod.Put,

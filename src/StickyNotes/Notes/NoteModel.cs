@@ -121,22 +121,13 @@ public static class NoteContentHelper
     {
         if (string.IsNullOrEmpty(raw)) return "";
 
-        Envelope? envelope = null;
-        try
-        {
-            envelope = JsonSerializer.Deserialize<Envelope>(raw, JsonOpts);
-        }
-        catch (JsonException)
-        {
-            // Not JSON; treat as plain text.
-        }
-
-        if (envelope is null || string.IsNullOrEmpty(envelope.Xaml)) return raw;
+        string? xaml = ReadXaml(raw);
+        if (xaml is null) return raw;
 
         try
         {
             var sb = new System.Text.StringBuilder();
-            using var reader = XmlReader.Create(new System.IO.StringReader(envelope.Xaml),
+            using var reader = XmlReader.Create(new System.IO.StringReader(xaml),
                 new XmlReaderSettings { DtdProcessing = DtdProcessing.Prohibit });
             while (reader.Read())
             {
@@ -157,6 +148,26 @@ public static class NoteContentHelper
             return raw;
         }
     }
+
+    /// <summary>The RichTextBox XAML inside a stored JSON envelope, or null when the value is plain text.</summary>
+    public static string? ReadXaml(string raw)
+    {
+        Envelope? envelope = null;
+        try
+        {
+            envelope = JsonSerializer.Deserialize<Envelope>(raw, JsonOpts);
+        }
+        catch (JsonException)
+        {
+            // Not JSON; treat as plain text.
+        }
+
+        if (envelope is null || string.IsNullOrEmpty(envelope.Xaml)) return null;
+        return envelope.Xaml;
+    }
+
+    /// <summary>Wraps RichTextBox XAML in the JSON envelope that is stored and synced.</summary>
+    public static string WrapXaml(string xaml) => JsonSerializer.Serialize(new Envelope { Xaml = xaml });
 
     /// <summary>Up to maxLines non-empty, trimmed lines of the given plain text.</summary>
     public static string FirstLines(string plain, int maxLines = 4)

@@ -6,12 +6,12 @@ namespace StickyNotes.Notes;
 /// A set of colours for one variant of a sticky note.
 /// </summary>
 public sealed record NoteColorVariant(
-    Color Header,
-    Color Body,
-    Color Border,
-    Color Text,
-    Color Toolbar,
-    Color Divider
+    Color HeaderColor,
+    Color BodyColor,
+    Color BorderColor,
+    Color TextColor,
+    Color ToolbarColor,
+    Color DividerColor
 );
 
 public sealed record NoteColorTheme(NoteColorVariant Light, NoteColorVariant Dark);
