@@ -119,7 +119,7 @@ public partial class App : Application
             {
                 string id = note.Id;
                 string label = NoteContentHelper.FirstLines(NoteContentHelper.ExtractPlainText(note.Text)).Split('\n')[0];
-                items.Add(label, null, (_, _) => notes.ShowNote(id));
+                items.Add(label.Length > 0 ? label : "(empty note)", null, (_, _) => notes.ShowNote(id));
             }
             items.Add(new Forms.ToolStripSeparator());
             items.Add("Chat", null, (_, _) => ShowChat());

@@ -42,10 +42,7 @@ public partial class NoteWindow : Window
         _onRequestNew = onRequestNew;
         _onPinnedChanged = onPinnedChanged;
 
-        Left = note.Left;
-        Top = note.Top;
-        Width = note.Width;
-        Height = note.Height;
+        ApplyRemoteBounds(note.Left, note.Top, note.Width, note.Height);
         Topmost = note.IsPinned;
         LoadText(note.Text);
         ApplyColors();
@@ -67,10 +64,12 @@ public partial class NoteWindow : Window
     /// <summary>Moves and sizes the window to the server's values, without reporting an edit.</summary>
     public void ApplyRemoteBounds(double left, double top, double width, double height)
     {
+        _applyingRemote = true;
         Left = left;
         Top = top;
         Width = width;
         Height = height;
+        _applyingRemote = false;
     }
 
     /// <summary>Shows the server's colour, without reporting an edit.</summary>
@@ -114,7 +113,7 @@ public partial class NoteWindow : Window
     /// <summary>Reports a move or resize; showing the model's own bounds (at start or from the server) is not one.</summary>
     private void OnBoundsChanged()
     {
-        if (WindowState != WindowState.Normal) return;
+        if (_applyingRemote || WindowState != WindowState.Normal) return;
         if (Left == _note.Left && Top == _note.Top && Width == _note.Width && Height == _note.Height) return;
         _note.Left = Left;
         _note.Top = Top;
