@@ -118,7 +118,7 @@ public sealed class LogoutRequest
 }
 
 /// <summary>A whole note, for POST and PUT.</summary>
-public sealed class NoteUpsertRequest
+public sealed record NoteUpsertRequest
 {
     public string Text { get; set; } = "";
     public string Color { get; set; } = "";

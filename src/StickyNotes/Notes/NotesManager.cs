@@ -317,7 +317,8 @@ public sealed class NotesManager
 
     /// <summary>
     /// Called once a local Create has synced and has a real server id — swaps the
-    /// local-only key for the server id without losing the window or its content.
+    /// local-only key for the server id without losing the window or its content. The note takes
+    /// serverNote's sync state: pending update when it was edited while the create was in flight.
     /// </summary>
     public void ApplyCreated(string localId, NoteModel serverNote)
     {
@@ -326,7 +327,7 @@ public sealed class NotesManager
             localModel.Id = serverNote.Id;
             localModel.UpdatedAt = serverNote.UpdatedAt;
             localModel.Version = serverNote.Version;
-            localModel.SyncState = NoteSyncState.Synced;
+            localModel.SyncState = serverNote.SyncState;
             _models.Remove(localId);
             _models[localModel.Id] = localModel;
 

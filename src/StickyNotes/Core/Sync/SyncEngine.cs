@@ -126,7 +126,8 @@ public sealed class SyncEngine
             {
                 case NoteSyncState.PendingCreate:
                 {
-                    var r = await _api.CreateNoteAsync(ToUpsertRequest(note)).ConfigureAwait(false);
+                    var request = ToUpsertRequest(note);
+                    var r = await _api.CreateNoteAsync(request).ConfigureAwait(false);
                     if (!r.Success)
                     {
                         if (r.IsUnauthorized) return;
@@ -134,19 +135,30 @@ public sealed class SyncEngine
                     }
                     var serverNote = FromDto(r.Data!, NoteSyncState.Synced);
                     var localId = note.Id;
-                    _dispatcher.Invoke(() => _notesManager.ApplyCreated(localId, serverNote));
+                    _dispatcher.Invoke(() =>
+                    {
+                        // An edit made while the create was in flight is still to be sent.
+                        if (ToUpsertRequest(note) != request) serverNote.SyncState = NoteSyncState.PendingUpdate;
+                        _notesManager.ApplyCreated(localId, serverNote);
+                    });
                     break;
                 }
                 case NoteSyncState.PendingUpdate:
                 {
-                    var r = await _api.UpdateNoteAsync(note.Id, ToUpsertRequest(note)).ConfigureAwait(false);
+                    var request = ToUpsertRequest(note);
+                    var r = await _api.UpdateNoteAsync(note.Id, request).ConfigureAwait(false);
                     if (!r.Success)
                     {
                         if (r.IsUnauthorized) return;
                         continue;
                     }
                     var serverNote = FromDto(r.Data!, NoteSyncState.Synced);
-                    _dispatcher.Invoke(() => _notesManager.ApplyRemoteChange(serverNote));
+                    // A note edited or deleted while the update was in flight keeps its newer local state.
+                    _dispatcher.Invoke(() =>
+                    {
+                        if (note.SyncState == NoteSyncState.PendingUpdate && ToUpsertRequest(note) == request)
+                            _notesManager.ApplyRemoteChange(serverNote);
+                    });
                     break;
                 }
                 case NoteSyncState.PendingDelete:
@@ -222,13 +234,14 @@ public sealed class SyncEngine
         var cache = ChatHistoryStore.Load();
         var pending = cache.Messages.Where(m => m.SyncState == ChatSyncState.PendingCreate).ToList();
         if (pending.Count == 0) return;
+        var known = cache.Messages.Select(m => m.Id).ToHashSet();
 
         foreach (var msg in pending)
         {
             var r = await _api.PostChatMessageAsync(msg.Content).ConfigureAwait(false);
             if (!r.Success || r.Data == null)
             {
-                if (r.IsUnauthorized) return;
+                if (r.IsUnauthorized) break;
                 continue;
             }
 
@@ -247,6 +260,8 @@ public sealed class SyncEngine
                 SyncState = ChatSyncState.Synced
             });
         }
+        // Keep what was saved to the cache while the posts were in flight, such as a message sent from the chat window.
+        cache.Messages.AddRange(ChatHistoryStore.Load().Messages.Where(m => !known.Contains(m.Id)));
         ChatHistoryStore.SaveAll(cache);
     }
 
@@ -255,6 +270,7 @@ public sealed class SyncEngine
         var cache = ChatHistoryStore.Load();
         var r = await _api.GetChatSyncAsync(cache.LastSyncedAtUtc).ConfigureAwait(false);
         if (!r.Success || r.Data == null) return;
+        cache = ChatHistoryStore.Load(); // with what was saved while the request was in flight
 
         var response = r.Data;
         var byId = cache.Messages.ToDictionary(m => m.Id);
