@@ -7,7 +7,7 @@ namespace StickyNotes.Notes;
 
 /// <summary>
 /// A note keyed by a client-generated Guid string. `Id` starts as `local-<guid>` for
-/// an unsynced note (AC4) and is replaced by the server's id after the create sync
+/// an unsynced note and is replaced by the server's id after the create sync
 /// succeeds. Timestamps are UTC.
 /// </summary>
 public sealed class NoteModel

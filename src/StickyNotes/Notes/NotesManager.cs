@@ -7,7 +7,7 @@ using System.Windows.Threading;
 namespace StickyNotes.Notes;
 
 /// <summary>
-/// Owns the live NoteWindow instances and their backing NoteModels (AC10). Pure
+/// Owns the live NoteWindow instances and their backing NoteModels. Pure
 /// note-state logic — no sync/backend knowledge: the App layer (App.xaml.cs) wires
 /// `RequestSync` and reacts to `NotesChanged` for tray-list rebuilds.
 /// </summary>
@@ -32,7 +32,7 @@ public sealed class NotesManager
 
     /// <summary>
     /// Raised whenever a note is added, removed, hidden, or changed — the tray
-    /// menu's notes list subscribes to this and rebuilds itself (AC9) instead of
+    /// menu's notes list subscribes to this and rebuilds itself instead of
     /// NotesManager depending on Tray's own types.
     /// </summary>
     public event Action? NotesChanged;
@@ -54,7 +54,7 @@ public sealed class NotesManager
 
         if (cache.Notes.Count == 0)
         {
-            // First-ever launch with nothing cached (AC16) — create one visible starter note.
+            // First-ever launch with nothing cached — create one visible starter note.
             var starter = new NoteModel
             {
                 Text = "Welcome to Sticky Notes!\n\nType here, drag the top strip to move me, and use the ⋯ menu to change my color or delete me. Closing me (✕) just hides me — bring me back from the tray icon's \"Show Notes\".",
@@ -71,7 +71,7 @@ public sealed class NotesManager
         }
     }
 
-    /// <summary>"Show Notes" — shows every note (AC1). Opening a window here isn't a note
+    /// <summary>"Show Notes" — shows every note. Opening a window here isn't a note
     /// edit, so it does NOT request a sync.</summary>
     public void ShowAllNotes()
     {
@@ -129,7 +129,7 @@ public sealed class NotesManager
         PersistAll();
     }
 
-    /// <summary>Restore on startup (AC16): any open note that doesn't already have a window gets one here.</summary>
+    /// <summary>Restore on startup: any open note that doesn't already have a window gets one here.</summary>
     public void ShowOpenNotes()
     {
         foreach (NoteModel note in _models.Values.ToList())
@@ -155,7 +155,7 @@ public sealed class NotesManager
     }
 
     /// <summary>
-    /// "New Note" — placed at the given point, or cascaded from a fixed origin (AC3).
+    /// "New Note" — placed at the given point, or cascaded from a fixed origin.
     /// </summary>
     public void CreateNew(Point? at = null)
     {
@@ -200,7 +200,7 @@ public sealed class NotesManager
         RaiseNotesChanged();
     }
 
-    /// <summary>In-note Delete (AC6): closes the window, then drops an unsynced note or marks a synced one for deletion.</summary>
+    /// <summary>In-note Delete: closes the window, then drops an unsynced note or marks a synced one for deletion.</summary>
     public void Delete(string id)
     {
         if (_windows.TryGetValue(id, out NoteWindow? window))

@@ -6,8 +6,8 @@ using System.Text.Json;
 namespace StickyNotes.Notes;
 
 /// <summary>
-/// Local persistence for all notes plus a shared sync cursor (AC16). Stored at
-/// %AppData%\StickyNotes\notes.cache.json (AC13). Plain JSON (no database).
+/// Local persistence for all notes plus a shared sync cursor. Stored at
+/// %AppData%\StickyNotes\notes.cache.json. Plain JSON (no database).
 /// </summary>
 public sealed class NotesCacheFile
 {
@@ -39,7 +39,7 @@ public static class NotesStore
         }
         catch
         {
-            // A corrupt cache file shouldn't prevent launch (AC13).
+            // A corrupt cache file shouldn't prevent launch.
         }
         return new NotesCacheFile();
     }
