@@ -23,10 +23,10 @@ public sealed class ChatBubbleViewModel
         var isError = m.Role == "system-error" || m.IsError;
 
         var bg = isError
-            ? (Brush)new SolidColorBrush((Color)ColorConverter.ConvertFromString("#3D2020")!)
+            ? new SolidColorBrush((Color)ColorConverter.ConvertFromString("#3D2020")!)
             : isUser
-                ? (Brush)new SolidColorBrush((Color)ColorConverter.ConvertFromString("#7C5CFF")!)
-                : (Brush)new SolidColorBrush((Color)ColorConverter.ConvertFromString("#242A3D")!);
+                ? new SolidColorBrush((Color)ColorConverter.ConvertFromString("#7C5CFF")!)
+                : new SolidColorBrush((Color)ColorConverter.ConvertFromString("#242A3D")!);
 
         return new ChatBubbleViewModel
         {

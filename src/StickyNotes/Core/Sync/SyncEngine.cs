@@ -44,7 +44,7 @@ public sealed class SyncEngine
         if (_started) return;
         _started = true;
 
-        System.Net.NetworkInformation.NetworkChange.NetworkAvailabilityChanged += OnNetworkAvailabilityChanged;
+        NetworkChange.NetworkAvailabilityChanged += OnNetworkAvailabilityChanged;
 
         _periodicTimer = new Timer(_ => TriggerNow(), null, TimeSpan.Zero, PeriodicInterval);
     }
@@ -52,7 +52,7 @@ public sealed class SyncEngine
     public void Stop()
     {
         _started = false;
-        System.Net.NetworkInformation.NetworkChange.NetworkAvailabilityChanged -= OnNetworkAvailabilityChanged;
+        NetworkChange.NetworkAvailabilityChanged -= OnNetworkAvailabilityChanged;
 
         _periodicTimer?.Dispose();
         _periodicTimer = null;
