@@ -242,12 +242,7 @@ public partial class SettingsWindow : Window
 
         string? baseUrl = string.IsNullOrWhiteSpace(BaseUrlText.Text) ? null : BaseUrlText.Text.Trim();
         string? model   = string.IsNullOrWhiteSpace(ModelText.Text)   ? null : ModelText.Text.Trim();
-        string? apiKey = null;
-        string pwd = ApiKeyBox.Password;
-        if (!string.IsNullOrEmpty(pwd))
-        {
-            apiKey = pwd;
-        }
+        string? apiKey = string.IsNullOrEmpty(ApiKeyBox.Password) ? null : ApiKeyBox.Password;
 
         var result = await _api.UpdateAiSettingsAsync(baseUrl, model, apiKey);
 
