@@ -268,7 +268,7 @@ public sealed class NotesManager
         }
     }
 
-    // --- inbound sync application (called by SyncEngine after a /sync/pull) ---
+    // --- inbound sync application (called by SyncEngine after a notes/sync pull) ---
 
     public void ApplyRemoteChange(NoteModel updated)
     {
@@ -349,7 +349,7 @@ public sealed class NotesManager
     }
 
     /// <summary>
-    /// Stores the /sync/pull cursor and, if requested, reveals all notes once.
+    /// Stores the notes/sync pull cursor and, if requested, reveals all notes once.
     /// </summary>
     public void SetSyncCursor(DateTimeOffset serverTime)
     {
